@@ -1,0 +1,89 @@
+using System;
+using System.Diagnostics;
+using System.ServiceProcess;
+
+namespace GalviVia
+{
+	public class COMService : ServiceBase
+	{
+		private int _cookie;
+		private System.ComponentModel.IContainer components;
+
+		public COMService()
+		{
+			InitializeComponent();
+
+			// Initialize security.
+			int hr = NativeMethods.CoInitializeSecurity(
+				IntPtr.Zero,
+				-1,
+				IntPtr.Zero,
+				IntPtr.Zero,
+				RPC_C_AUTHN_LEVEL.NONE,
+				RPC_C_IMP_LEVEL.IDENTIFY,
+				IntPtr.Zero,
+				EOLE_AUTHENTICATION_CAPABILITIES.NONE,
+				IntPtr.Zero);
+
+			if (hr != 0)
+			{
+				throw new ApplicationException("CoIntializeSecurity failed w/err 0x" + hr.ToString("X"));
+			}
+		}
+
+		protected override void OnStart(string[] args)
+		{
+			//START API server
+			DAX2APIImplement.GetInstance();
+
+			//Register COM server with SCM that the service is ready to take requests
+			Guid APIInterface = new Guid("6A28A945-790C-4B68-B0F4-34EEB1626EE3");
+			int res = NativeMethods.CoRegisterClassObject(ref APIInterface, new DAX2APIClassFactory(), CLSCTX.LOCAL_SERVER, REGCLS.MULTIPLEUSE, out _cookie);
+
+			if (res != 0)
+			{
+				throw new ApplicationException("CoRegisterClassObject failed w/err 0x" + res.ToString("X"));
+			}
+		}
+
+		protected override void OnStop()
+		{
+			// Revoke the class registration
+			if (_cookie != 0)
+				NativeMethods.CoRevokeClassObject(_cookie);
+
+			// This will kill any open ControlPanel and TrayIcon as well.
+			Process[] controlPanelProc = Process.GetProcessesByName("GalviVia2DesktopUI");
+			foreach (Process pro in controlPanelProc)
+			{
+				pro.Kill();
+			}
+
+			{
+				// Check for and kill any DAX2TrayIcon Process
+				Process[] trayIconProc = Process.GetProcessesByName("GalviVia2TrayIcon");
+				foreach (Process pro in trayIconProc)
+				{
+					pro.Kill();
+				}
+				DAX2APIImplement.GetInstance().Dispose();
+				GC.Collect();
+			}
+
+		}
+
+        protected override void Dispose(bool disposing)
+        {
+            if(disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent()
+        {
+            ServiceName = "QuaroLor Service";
+        }
+    }
+}

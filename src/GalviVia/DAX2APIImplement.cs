@@ -43,14 +43,17 @@ namespace GalviVia
 			StartModeDetection();
 			RefreshDeviceMode();
 
-			SecurityIdentifier identity = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null); 
-			MutexAccessRule accessRule = new MutexAccessRule(identity, MutexRights.ReadPermissions | MutexRights.Synchronize, System.Security.AccessControl.AccessControlType.Allow); 
-			var w = new SafeWaitHandle(Process.GetCurrentProcess().Handle, true);
-			Mutex securiy = new Mutex();
-			securiy.SafeWaitHandle = w;
-			MutexSecurity mutexSecurity = securiy.GetAccessControl(); 
-			mutexSecurity.AddAccessRule(accessRule); 
-			securiy.SetAccessControl(mutexSecurity);
+			if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+			{
+				SecurityIdentifier identity = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null); 
+				MutexAccessRule accessRule = new MutexAccessRule(identity, MutexRights.ReadPermissions | MutexRights.Synchronize, System.Security.AccessControl.AccessControlType.Allow); 
+				var w = new SafeWaitHandle(Process.GetCurrentProcess().Handle, true);
+				Mutex securiy = new Mutex();
+				securiy.SafeWaitHandle = w;
+				MutexSecurity mutexSecurity = securiy.GetAccessControl(); 
+				mutexSecurity.AddAccessRule(accessRule); 
+				securiy.SetAccessControl(mutexSecurity);
+			}
 
 			exitEvent = new ManualResetEvent(false);
 			backgroundThread = new Thread(BackgroundThreadProc);
@@ -597,10 +600,11 @@ namespace GalviVia
 
 			lock (activeEndpoints)
 			{
-				// An index outside the list throws ArgumentOutOfRangeException. The friendlyName
-				// and formFactor outputs are left as null and 0.
+				// An index outside the list throws ArgumentOutOfRangeException.
 				ActiveEndpoint ae = activeEndpoints[index];
 				endpointId = ae.endpointId;
+				friendlyName = ae.friendlyName;
+				formFactor = ae.formFactor;
 				// Offloaded means a HiFi module matched this device in RegisterActiveEndpoint.
 				offloaded = ae.dspControl != null ? true : false;
 				defaultDevice = ae.defaultConsole || ae.defaultMultimedia || ae.defaultCommunications;
@@ -946,6 +950,8 @@ namespace GalviVia
 						ae.endpointId = endpointId;
 						ae.dspControl = control;
 						ae.deviceId = deviceId;
+						ae.friendlyName = friendlyName;
+						ae.formFactor = formFactor;
 						activeEndpoints.Add(ae);
 					}
 				}
@@ -1130,6 +1136,17 @@ namespace GalviVia
                     handle.Close();
                 }
             }
+
+            // Endpoints processed by a DSP module get the current tuning pushed to the module.
+            lock (activeEndpoints)
+                foreach (ActiveEndpoint ae in activeEndpoints)
+                    if (ae.dspControl != null && (endpoint == -1 || ae.endpointId == endpoint))
+                    {
+                        DAPParameters param = new DAPParameters();
+                        lock (db)
+                            db.GetTuningData(ae.endpointId, ref param);
+                        ae.dspControl.Update(param);
+                    }
         }
 
 		/// <summary>
@@ -1162,6 +1179,8 @@ namespace GalviVia
 			public bool defaultCommunications;
 			public int endpointId = -1;
 			public string deviceId = "";
+			public string friendlyName;
+			public uint formFactor;
 		}
 
 		// HiFi DAP Control class
@@ -1583,7 +1602,7 @@ namespace GalviVia
 							}
 							else
 							{
-								if (FormFactor == (int)Form_Factor.eHeadphones)
+								if (FormFactor == (int)EndpointFormFactor.Headphones)
                                     outputMode = 6;
 								else
                                     outputMode = 7;
@@ -1596,7 +1615,7 @@ namespace GalviVia
 							}
 							else
 							{
-								if (FormFactor == (int)Form_Factor.eHeadphones)
+								if (FormFactor == (int)EndpointFormFactor.Headphones)
                                     outputMode = 6;
 								else
                                     outputMode = 7;
@@ -1609,7 +1628,7 @@ namespace GalviVia
 							}
 							else
 							{
-								if (FormFactor == (int)Form_Factor.eHeadphones)
+								if (FormFactor == (int)EndpointFormFactor.Headphones)
                                     outputMode = 6;
 								else
                                     outputMode = 8;
@@ -1622,7 +1641,7 @@ namespace GalviVia
 							}
 							else
 							{
-								if (FormFactor == (int)Form_Factor.eHeadphones)
+								if (FormFactor == (int)EndpointFormFactor.Headphones)
                                     outputMode = 6;
 								else
                                     outputMode = 9;
@@ -1635,7 +1654,7 @@ namespace GalviVia
 							}
 							else
 							{
-								if (FormFactor == (int)Form_Factor.eHeadphones)
+								if (FormFactor == (int)EndpointFormFactor.Headphones)
                                     outputMode = 6;
 								else
                                     outputMode = 10;
@@ -1646,14 +1665,14 @@ namespace GalviVia
 							// virtualizer is on or off.
 							if (value == 0)
 							{
-								if (FormFactor == (int)Form_Factor.eHeadphones)
+								if (FormFactor == (int)EndpointFormFactor.Headphones)
                                     outputMode = 1;
 								else
                                     outputMode = 3;
 							}
 							else
 							{
-								if (FormFactor == (int)Form_Factor.eHeadphones)
+								if (FormFactor == (int)EndpointFormFactor.Headphones)
                                     outputMode = 6;
 								else
                                     outputMode = 3;
@@ -1662,14 +1681,14 @@ namespace GalviVia
 						case 8:
 							if (value == 0)
 							{
-								if (FormFactor == (int)Form_Factor.eHeadphones)
+								if (FormFactor == (int)EndpointFormFactor.Headphones)
                                     outputMode = 1;
 								else
                                     outputMode = 5;
 							}
 							else
 							{
-								if (FormFactor == (int)Form_Factor.eHeadphones)
+								if (FormFactor == (int)EndpointFormFactor.Headphones)
                                     outputMode = 6;
 								else
                                     outputMode = 5;

@@ -2,10 +2,19 @@ using System;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Security.Principal;
+using System.ServiceProcess;
 using Microsoft.Win32;
 
 namespace GalviVia
 {
+	static class Program
+	{
+		static void Main()
+		{
+			ServiceBase.Run(new COMService());
+		}
+	}
+
 	[ComVisible(true)]
 	[Guid("6A28A945-790C-4B68-B0F4-34EEB1626EE3") ]
 	[ClassInterface(ClassInterfaceType.None)]

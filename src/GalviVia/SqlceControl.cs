@@ -29,16 +29,19 @@ namespace GalviVia
 				DirectoryInfo dirInfo = Directory.CreateDirectory(Path.GetDirectoryName(dbPath));
 				CreateDB();
 
-				//Give the Authenticated Users read and write access to the newly create DB.
-				FileSecurity fSecurity = File.GetAccessControl(dbPath);
+				if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+				{
+					//Give the Authenticated Users read and write access to the newly create DB.
+					FileSecurity fSecurity = File.GetAccessControl(dbPath);
 
-				// Add the FileSystemAccessRule to the security settings. 
-				fSecurity.AddAccessRule(new FileSystemAccessRule("Authenticated Users",
-					FileSystemRights.Modify,
-					AccessControlType.Allow));
+					// Add the FileSystemAccessRule to the security settings. 
+					fSecurity.AddAccessRule(new FileSystemAccessRule("Authenticated Users",
+						FileSystemRights.Modify,
+						AccessControlType.Allow));
 
-				//Apply the modified security settings back to the file.
-				File.SetAccessControl(dbPath, fSecurity);
+					//Apply the modified security settings back to the file.
+					File.SetAccessControl(dbPath, fSecurity);
+				}
 			}
 			OpenDB(readOnly);
 		}
@@ -731,11 +734,13 @@ namespace GalviVia
                         dParam.AudioOptimizerBandsGains = new int[8][];
                     for (int i=0; i<8;i++)
                         dParam.AudioOptimizerBandsGains[i] = GetArrayFromDB<int>(rdr, 25+i);
+                    dParam.AudioOptimizerBandsCount = (uint)(dParam.AudioOptimizerBandsGains[0]?.Length ?? 0);
 
                     dParam.RegulatorTuningBandCenters = GetArrayFromDB<UInt32>(rdr, 33);
                     dParam.RegulatorTuningLowThresholds = GetArrayFromDB<int>(rdr, 34);
                     dParam.RegulatorTuningHighThresholds = GetArrayFromDB<int>(rdr, 35);
                     dParam.RegulatorTuningIsolatedBands = GetArrayFromDB<int>(rdr, 36);
+                    dParam.RegulatorTuningBandsCount = (uint)(dParam.RegulatorTuningLowThresholds?.Length ?? 0);
                     ir.audio_optimizer_enable = rdr.GetInt32(37);
                     ir.bass_enhancer_enable = rdr.GetInt32(38);
                     ir.bass_extraction_enable = rdr.GetInt32(39);
@@ -783,6 +788,8 @@ namespace GalviVia
                     dParam.IeqBandsTargets = GetArrayFromDB<int>(rdr, 9);
                     dParam.GraphicEqualizerBandsFreq = GetArrayFromDB<UInt32>(rdr, 10);
                     dParam.GraphicEqualizerBandsGains = GetArrayFromDB<int>(rdr, 11);
+                    dParam.IeqBandsCount = (uint)(dParam.IeqBandsTargets?.Length ?? 0);
+                    dParam.GraphicEqualizerBandsCount = (uint)(dParam.GraphicEqualizerBandsGains?.Length ?? 0);
                     dParam.AudioOptimizerEnable = ir.audio_optimizer_enable & rdr.GetInt32(12);
                     dParam.BassEnhancerEnable = ir.bass_enhancer_enable & rdr.GetInt32(13);
                     dParam.RegulatorEnable = ir.regulator_enable & rdr.GetInt32(16);
@@ -1472,7 +1479,45 @@ namespace GalviVia
                 cmd.ExecuteNonQuery();
             }
 
+            // default tuning: every profile and tuning of the default dap_ver, effects off in the profiles
+            string[] profileColumns = { "graphic_equalizer_enable", "ieq_enable", "ieq_amount", "mi_dialog_enhancer_steering_enable", "mi_dv_leveler_steering_enable", "mi_ieq_steering_enable", "mi_surround_compressor_steering_enable", "virtualizer_headphone_reverb_gain", "intermediate_profile_audio_optimizer_enable", "intermediate_profile_bass_enhancer_enable", "intermediate_profile_bass_extraction_enable", "intermediate_profile_process_optimizer_enable", "intermediate_profile_regulator_enable", "intermediate_profile_regulator_speaker_dist_enable", "intermediate_profile_surround_decoder_enable", "intermediate_profile_volume_modeler_enable", "intermediate_profile_partial_virtual_bass_enable" };
+            string[] endpointTypeColumns = { "calibration_boost", "dialog_enhancer_enable", "dialog_enhancer_amount", "dialog_enhancer_ducking", "surround_boost", "volmax_boost", "volume_leveler_enable", "volume_leveler_amount", "intermediate_profile_partial_virtualizer_enable" };
+            string[] tuningColumns = { "bass_enhancer_cutoff_frequency", "bass_enhancer_width", "bass_extraction_cutoff_frequency", "height_filter_mode", "regulator_overdrive", "regulator_timbre_preservation", "regulator_relaxation_amount", "virtual_bass_overall_gain", "virtual_bass_slope_gain", "virtual_bass_mix_freqs_low", "virtual_bass_mix_freqs_high", "virtual_bass_src_freqs_low", "virtual_bass_src_freqs_high", "virtual_bass_subgains_num", "virtual_bass_subgains_harmonic_2", "virtual_bass_subgains_harmonic_3", "virtual_bass_subgains_harmonic_4", "virtualizer_speaker_angle", "virtualizer_speaker_start_freq", "virtualizer_front_speaker_angle", "virtualizer_height_speaker_angle", "virtualizer_surround_speaker_angle", "volume_modeler_calibration" };
+            string[] tuningFlagColumns = { "intermediate_tuning_audio_optimizer_enable", "intermediate_tuning_bass_enhancer_enable", "intermediate_tuning_bass_extraction_enable", "intermediate_tuning_process_optimizer_enable", "intermediate_tuning_regulator_enable", "intermediate_tuning_regulator_speaker_dist_enable", "intermediate_tuning_surround_decoder_enable", "intermediate_tuning_volume_modeler_enable", "intermediate_tuning_partial_output_mode_channels", "intermediate_tuning_partial_output_mode_mixmatrix", "intermediate_tuning_partial_virtual_bass_enable", "intermediate_tuning_partial_virtual_bass_mode", "intermediate_tuning_partial_virtualizer_enable" };
+            foreach (string profile in new string[] { "movie", "music", "game", "voice", "user1", "auto", "off" })
+            {
+                var row = new Dictionary<string, object> { { "id", profile }, { "name", profile }, { "dap_ver", "hdac" } };
+                foreach (string column in profileColumns)
+                    row.Add(column, 0);
+                InsertDefaultRow("PROFILEDATA", row);
+
+                row = new Dictionary<string, object> { { "Endpoint_type_ID", profile + "_speaker" }, { "dap_ver", "hdac" } };
+                foreach (string column in endpointTypeColumns)
+                    row.Add(column, 0);
+                InsertDefaultRow("ENDPOINT_TYPE", row);
+            }
+            foreach (string tuning in new string[] { "Speaker", "Headphone", "Headset", "Unknown" })
+            {
+                var row = new Dictionary<string, object> { { "name", tuning }, { "operating_mode", "normal" }, { "dap_ver", "hdac" } };
+                foreach (string column in tuningColumns)
+                    row.Add(column, 0);
+                foreach (string column in tuningFlagColumns)
+                    row.Add(column, 1);
+                InsertDefaultRow("TUNINGDATA", row);
+            }
+
             conn.Dispose();
+        }
+
+        private void InsertDefaultRow(string table, Dictionary<string, object> values)
+        {
+            using (var cmd = conn.CreateCommand())
+            {
+                cmd.CommandText = "INSERT INTO " + table + " (" + string.Join(", ", values.Keys) + ") VALUES (@" + string.Join(", @", values.Keys) + ")";
+                foreach (var value in values)
+                    cmd.Parameters.AddWithValue("@" + value.Key, value.Value);
+                cmd.ExecuteNonQuery();
+            }
         }
 
         private void OpenDB(bool readOnly)

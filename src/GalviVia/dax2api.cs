@@ -29,4 +29,24 @@ namespace GalviVia
 		public float[] gain;			// gain information
 		public float[] excitation;		// excitation information
     }
+
+	/// <summary>
+	/// Each value is the DEVICEMODE row id of that mode; INVALID is stored as no mode.
+	/// </summary>
+	public enum DeviceMode
+	{
+		INVALID = -1,
+		LAPTOP = 0,
+		VERTICAL = 1,
+		FLAT = 2,
+		TABLET = 3,
+	}
+
+	[ComVisible(false)]
+	public class PeripheralData
+	{
+		public string brand;
+		public string model;
+		public byte[] deviceBitmap;
+	}
 }

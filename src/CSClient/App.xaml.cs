@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace CSClient
+{
+    public partial class App : Application
+    {
+    }
+}

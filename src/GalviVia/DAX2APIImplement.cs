@@ -458,14 +458,19 @@ namespace GalviVia
 			lock (clientList)
 				client = clientList[id];
 
+			GetVisualizationData(client.endpoint, out gain, out excitation);
+		}
+
+		private void GetVisualizationData(int endpoint, out float[] gain, out float[] excitation)
+		{
 			Dictionary<int, VisualizationInfo> visuData = null;
 			lock (db)
-				visuData = db.GetVisualizationData(client.endpoint);
+				visuData = db.GetVisualizationData(endpoint);
 
 			VisualizationInfo data = null;
 			// The visualization data is keyed by endpoint id. When the selected endpoint is
 			// missing, both outputs are null.
-			if (visuData.TryGetValue(client.endpoint, out data))
+			if (visuData.TryGetValue(endpoint, out data))
 			{
 				gain = data.gain;
 				excitation = data.excitation;
@@ -1049,6 +1054,13 @@ namespace GalviVia
 			// second.
 			while (!exitEvent.WaitOne(cVisualizerNotifyInterval))
 			{
+				FireVisualizationCallback((endpoint, callback) =>
+				{
+					float[] gain, excitation;
+					GetVisualizationData(endpoint, out gain, out excitation);
+					callback.OnVisualizationChanged(gain, excitation);
+				});
+
 				// This is a one second loop
 				if (taskInterval_1_sec % 20 == 0)
 				{

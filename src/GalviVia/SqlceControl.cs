@@ -1252,9 +1252,8 @@ namespace GalviVia
         }
         public void RegisterAPONotify(int id, string deviceId, int formFactor, string friendlyName, string version)
         {
-            int error = CheckEndpoint(deviceId, formFactor, friendlyName, version);
-            int endpointId = 0;
-            if (error != -1)
+            int endpointId = CheckEndpoint(deviceId, formFactor, friendlyName, version);
+            if (endpointId != -1)
             {
                 using (var cmd = conn.CreateCommand())
                 {

@@ -655,19 +655,19 @@ namespace GalviVia
 		public int GetPeripheralCount(uint id)
 		{
 			lock (db)
-				return 0;
+				return db.GetPeripheralCount();
 		}
 		private int GetPeripheralIdFromIndex(int index)
 		{
 			lock (db)
-				return 0;
+				return db.GetPeripheralId(index);
 		}
 		public void GetPeripheralData(uint id, int index, out int peripheralId, out string brand, out string model, out byte[] deviceBitmap)
 		{
 			PeripheralData peripheral = null;
 			peripheralId = GetPeripheralIdFromIndex(index);
 			lock (db)
-				peripheral = null;
+				peripheral = db.GetPeripheralData(peripheralId);
 			if (peripheral != null)
 			{
 				brand = peripheral.brand;
@@ -685,6 +685,7 @@ namespace GalviVia
 			int peripheraDbId = GetPeripheralIdFromIndex(periferalIndex);
 			lock (db)
 			{
+				db.SelectPeripheral(endpointId, peripheraDbId);
 			}
 		}
 		public int GetSelectedPeripheral(uint id, int endpointIndex)
@@ -692,7 +693,11 @@ namespace GalviVia
 			int endpointId = GetEndpointIdFromIndex(endpointIndex);
 			lock (db)
 			{
-                return 0;
+				int peripheralId = db.GetSelectedPeripheral(endpointId);
+				for (int i = 0; i < db.GetPeripheralCount(); i++)
+					if (db.GetPeripheralId(i) == peripheralId)
+						return i;
+				return -1;
 			}
 		}
 		public void SelectPeripheral(uint id, int periferalIndex)
@@ -704,6 +709,7 @@ namespace GalviVia
 			int peripheraDbId = GetPeripheralIdFromIndex(periferalIndex);
 			lock (db)
 			{
+				db.SelectPeripheral(client.endpoint, peripheraDbId);
 			}
 		}
 		#endregion

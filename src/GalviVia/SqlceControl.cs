@@ -1301,6 +1301,75 @@ namespace GalviVia
             return entries.ToArray();
         }
 
+        public int GetPeripheralCount()
+        {
+            using (var cmd = conn.CreateCommand())
+            {
+                cmd.CommandText = @"SELECT COUNT(*) FROM PERIPHERALS";
+                SqlCeDataReader rdr = cmd.ExecuteReader();
+                rdr.Read();
+                return rdr.GetInt32(0);
+            }
+        }
+
+        // The id of the peripheral at this index, in id order; -1 when there is none.
+        public int GetPeripheralId(int index)
+        {
+            using (var cmd = conn.CreateCommand())
+            {
+                cmd.CommandText = @"SELECT id FROM PERIPHERALS ORDER BY id";
+                SqlCeDataReader rdr = cmd.ExecuteReader();
+                for (int i = 0; rdr.Read(); i++)
+                {
+                    if (i == index)
+                        return rdr.GetInt32(0);
+                }
+            }
+            return -1;
+        }
+
+        public PeripheralData GetPeripheralData(int id)
+        {
+            using (var cmd = conn.CreateCommand())
+            {
+                cmd.CommandText = @"SELECT brand, model, bitmap FROM PERIPHERALS WHERE id = @id";
+                cmd.Parameters.AddWithValue("@id", id);
+                SqlCeDataReader rdr = cmd.ExecuteReader();
+                if (!rdr.Read())
+                    return null;
+                PeripheralData peripheral = new PeripheralData();
+                peripheral.brand = rdr.GetString(0);
+                peripheral.model = rdr.GetString(1);
+                peripheral.deviceBitmap = GetArrayFromDB<byte>(rdr, 2);
+                return peripheral;
+            }
+        }
+
+        public void SelectPeripheral(int endpointId, int peripheralId)
+        {
+            using (var cmd = conn.CreateCommand())
+            {
+                cmd.CommandText = @"DELETE FROM PERIPHERAL_SELECTION WHERE endpoint = @endpoint";
+                cmd.Parameters.AddWithValue("@endpoint", endpointId);
+                cmd.ExecuteNonQuery();
+                cmd.CommandText = @"INSERT INTO PERIPHERAL_SELECTION (endpoint, peripheral_id) VALUES (@endpoint, @peripheral)";
+                cmd.Parameters.AddWithValue("@peripheral", peripheralId);
+                cmd.ExecuteNonQuery();
+            }
+        }
+
+        // The id of the peripheral selected for this endpoint; -1 when there is none.
+        public int GetSelectedPeripheral(int endpointId)
+        {
+            using (var cmd = conn.CreateCommand())
+            {
+                cmd.CommandText = @"SELECT peripheral_id FROM PERIPHERAL_SELECTION WHERE endpoint = @endpoint";
+                cmd.Parameters.AddWithValue("@endpoint", endpointId);
+                SqlCeDataReader rdr = cmd.ExecuteReader();
+                return rdr.Read() ? rdr.GetInt32(0) : -1;
+            }
+        }
+
         public void SetVisualizationData(int id, float[] gain, float[] excitation)
         {
             using (var cmd = conn.CreateCommand())
@@ -1467,6 +1536,11 @@ namespace GalviVia
                 cmd.CommandText = @"INSERT INTO DEVICEMODE (Id ,Operation_Mode_Name) VALUES (3, 'Tablet')";
                 cmd.ExecuteNonQuery();
                 cmd.CommandText = "CREATE TABLE REGIONS (id INTEGER, Region_Name NVARCHAR(256))";
+                cmd.ExecuteNonQuery();
+
+                cmd.CommandText = "CREATE TABLE PERIPHERALS (id INTEGER, brand NVARCHAR(256), model NVARCHAR(256), bitmap IMAGE)";
+                cmd.ExecuteNonQuery();
+                cmd.CommandText = "CREATE TABLE PERIPHERAL_SELECTION (endpoint INTEGER, peripheral_id INTEGER)";
                 cmd.ExecuteNonQuery();
 
                 cmd.CommandText = "CREATE TABLE ACCESSRULES (Id INTEGER, UserName NVARCHAR(256), Password NVARCHAR(256), IsFentetiaApp INTEGER, CanTurnFentetiaOff INTEGER, CanCreateNewTuning INTEGER, CanChangeEQ INTEGER, CanChangeTechnology INTEGER, Reserved1 INTEGER, Reserved2 INTEGER, Reserved3 INTEGER, Reserved4 NVARCHAR(256))";

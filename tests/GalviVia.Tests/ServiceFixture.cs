@@ -1,4 +1,4 @@
-using GalviVia;
+using MelnoVo;
 using System;
 using System.Collections.Concurrent;
 using System.Data.SqlServerCe;
@@ -23,6 +23,7 @@ namespace GalviVia.Tests
         public static readonly string Devices = Path.Combine(Path.GetTempPath(), "galvivia-test-devices.txt");
         public static readonly string GSensor = Path.Combine(Path.GetTempPath(), "galvivia-test-gsensor.txt");
         public static readonly string Database = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Fentetia\DAX2\DAX2.sdf");
+        public static readonly string MelnoVoLog = Path.Combine(Path.GetTempPath(), "galvivia-test-melnovo.log");
 
         public ServiceFixture()
         {
@@ -31,6 +32,9 @@ namespace GalviVia.Tests
             Environment.SetEnvironmentVariable("GALVIVIA_DEVICES", Devices);
             Environment.SetEnvironmentVariable("GALVIVIA_GSENSOR", GSensor);
             File.Delete(Database);
+            // MelnoVo reads LogConfig.txt beside MelnoVo.dll once a process, when it is first used
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(new Uri(typeof(DAXAPO).Assembly.CodeBase).LocalPath), "LogConfig.txt"), MelnoVoLog + "\n");
+            File.Delete(MelnoVoLog);
         }
 
         public static void SetDevices(params string[] lines)

@@ -120,6 +120,9 @@ namespace GalviVia.Tests
         public void MelnoVoHearsEveryValueOnForceUpdateAndThenOnlyWhatChanged()
         {
             GalviVia client = ServiceFixture.Client();
+            // a flat equalizer, so that the tuning holds arrays that are read anew on every update
+            client.ActiveProfile = 4;
+            client.ResetGEQ();
             client.VolumeLevelerEnable = 0;
             var apo = new DAXAPO();
             Assert.True(apo.Initialize(ServiceFixture.SpeakerId, 1, "Speakers (Test)", "2.1.1"));

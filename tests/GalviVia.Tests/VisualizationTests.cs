@@ -53,6 +53,7 @@ namespace GalviVia.Tests
             demo.SetClientActive(demoApp.Id);
             Assert.False(adminCanWrite());
             demo.DialogEnhancerEnable = 0;
+            Assert.Throws<UnauthorizedAccessException>(() => demo.FentetiaEnable = false);
             // kept active, the demo client is logged out when its process ends
             var lifted = Stopwatch.StartNew();
             ServiceFixture.WaitFor(() => { demo.SetClientActive(demoApp.Id); return adminCanWrite(); });

@@ -1156,15 +1156,17 @@ namespace GalviVia
             }
 
             // Endpoints processed by a DSP module get the current tuning pushed to the module.
+            List<ActiveEndpoint> offloaded;
             lock (activeEndpoints)
-                foreach (ActiveEndpoint ae in activeEndpoints)
-                    if (ae.dspControl != null && (endpoint == -1 || ae.endpointId == endpoint))
-                    {
-                        DAPParameters param = new DAPParameters();
-                        lock (db)
-                            db.GetTuningData(ae.endpointId, ref param);
-                        ae.dspControl.Update(param);
-                    }
+                offloaded = activeEndpoints.Where(ae => ae.dspControl != null && (endpoint == -1 || ae.endpointId == endpoint)).ToList();
+            foreach (ActiveEndpoint ae in offloaded)
+            {
+                DAPParameters param = new DAPParameters();
+                lock (db)
+                    db.GetTuningData(ae.endpointId, ref param);
+                lock (ae.dspControl)
+                    ae.dspControl.Update(param);
+            }
         }
 
 		/// <summary>

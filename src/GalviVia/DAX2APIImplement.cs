@@ -659,8 +659,10 @@ namespace GalviVia
 		}
 		private int GetPeripheralIdFromIndex(int index)
 		{
+			List<int> ids = null;
 			lock (db)
-				return db.GetPeripheralId(index);
+				ids = db.GetPeripheralIds();
+			return index >= 0 && index < ids.Count ? ids[index] : -1;
 		}
 		public void GetPeripheralData(uint id, int index, out int peripheralId, out string brand, out string model, out byte[] deviceBitmap)
 		{
@@ -692,13 +694,7 @@ namespace GalviVia
 		{
 			int endpointId = GetEndpointIdFromIndex(endpointIndex);
 			lock (db)
-			{
-				int peripheralId = db.GetSelectedPeripheral(endpointId);
-				for (int i = 0; i < db.GetPeripheralCount(); i++)
-					if (db.GetPeripheralId(i) == peripheralId)
-						return i;
-				return -1;
-			}
+				return db.GetPeripheralIds().IndexOf(db.GetSelectedPeripheral(endpointId));
 		}
 		public void SelectPeripheral(uint id, int periferalIndex)
 		{

@@ -1312,20 +1312,20 @@ namespace GalviVia
             }
         }
 
-        // The id of the peripheral at this index, in id order; -1 when there is none.
-        public int GetPeripheralId(int index)
+        // The peripheral ids, in id order; a peripheral's index is its place in this list.
+        public List<int> GetPeripheralIds()
         {
+            List<int> list = new List<int>();
             using (var cmd = conn.CreateCommand())
             {
                 cmd.CommandText = @"SELECT id FROM PERIPHERALS ORDER BY id";
                 SqlCeDataReader rdr = cmd.ExecuteReader();
-                for (int i = 0; rdr.Read(); i++)
+                while (rdr.Read())
                 {
-                    if (i == index)
-                        return rdr.GetInt32(0);
+                    list.Add(rdr.GetInt32(0));
                 }
             }
-            return -1;
+            return list;
         }
 
         public PeripheralData GetPeripheralData(int id)

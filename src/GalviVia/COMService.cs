@@ -13,13 +13,16 @@ namespace GalviVia
 		{
 			InitializeComponent();
 
-			// Initialize security.
+			// Initialize security: only local calls from authenticated users and SYSTEM, each one authenticated.
+			IntPtr secDesc = IntPtr.Zero;
+			if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+				secDesc = NativeMethods.AbsoluteSecurityDescriptor("O:SYG:SYD:(A;;0x3;;;AU)(A;;0x3;;;SY)");
 			int hr = NativeMethods.CoInitializeSecurity(
-				IntPtr.Zero,
+				secDesc,
 				-1,
 				IntPtr.Zero,
 				IntPtr.Zero,
-				RPC_C_AUTHN_LEVEL.NONE,
+				RPC_C_AUTHN_LEVEL.PKT_PRIVACY,
 				RPC_C_IMP_LEVEL.IDENTIFY,
 				IntPtr.Zero,
 				EOLE_AUTHENTICATION_CAPABILITIES.NONE,

@@ -21,6 +21,7 @@ namespace GalviVia
 		public const string STR_FENTETIA_USER_DEMO = "FentetiaSalesDemo";
         private const int cVisualizerNotifyInterval = 1000 / 20/*Hz*/; // unit in ms
         private static DAX2APIImplement singleObj = null;
+        private static readonly object singleObjLock = new object();
 		private uint nextClientId = 1;
 		private Dictionary<uint, ClientInfo> clientList = new Dictionary<uint, ClientInfo>();
 		private SqlceControl db = new SqlceControl();
@@ -115,12 +116,13 @@ namespace GalviVia
 
 		public static DAX2APIImplement GetInstance()
 		{
-			if (singleObj == null)
-			{
-				// The single instance is created on the first call and shared by every client
-				// afterwards.
-				singleObj = new DAX2APIImplement();
-			}
+			lock (singleObjLock)
+				if (singleObj == null)
+				{
+					// The single instance is created on the first call and shared by every client
+					// afterwards.
+					singleObj = new DAX2APIImplement();
+				}
 			return singleObj;
 		}
 
@@ -239,7 +241,8 @@ namespace GalviVia
 			ClientInfo client = null;
 			lock (clientList)
 				client = clientList[id];
-			return db.GetCurrentTuningInt(client.endpoint, "partial_virtualizer_enable").Value;
+			lock (db)
+				return db.GetCurrentTuningInt(client.endpoint, "partial_virtualizer_enable").Value;
 		}
 		public void SetSurroundVirtualizerEnable(uint id, int value)
 		{
@@ -398,7 +401,8 @@ namespace GalviVia
 			lock (clientList)
 				clientList[id].ToString();  // just to check if the Login is valid.
 
-			return db.getDapVer();
+			lock (db)
+				return db.getDapVer();
 		}
 
 		public void SetDAPVersion(uint id, string dapVersion)

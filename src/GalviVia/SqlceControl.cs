@@ -106,6 +106,7 @@ namespace GalviVia
                         value = false;
                     }
                 }
+                rdr.Close();
             }
             return value;
         }
@@ -128,6 +129,7 @@ namespace GalviVia
                     {
                         SetActiveProfile(0, getProfileid(rdr.GetString(0)));
                     }
+                    rdr.Close();
                 }
             }
             else if (!enabled && 6 != GetActiveProfile(0))
@@ -144,12 +146,14 @@ namespace GalviVia
             {
                 cmd.CommandText = @"select Operation_Mode_Name from DEVICEMODE where id = @mode";
                 cmd.Parameters.AddWithValue("@mode", mode);
-                SqlCeDataReader rdr = cmd.ExecuteReader();
-                if (rdr.Read())
+                using (SqlCeDataReader rdr = cmd.ExecuteReader())
                 {
-                    return "normal";
+                    if (rdr.Read())
+                    {
+                        return rdr.GetString(0);
+                    }
+                    return null;
                 }
-                return null;
             }
         }
 
@@ -447,6 +451,7 @@ namespace GalviVia
             string tuningid = "Speaker";
             int mode = 0;
             string dapVer = "dsp";
+            int tuningFlag = 0;
             SqlCeDataReader rdr;
             using (var cmd = conn.CreateCommand())
             {
@@ -484,7 +489,7 @@ namespace GalviVia
                     try{
                         int ordinal = rdr.GetOrdinal("intermediate_tuning_"+propVal);
                         if (rdr.Read() && !rdr.IsDBNull(ordinal)){
-                            rdr.GetInt32(ordinal);
+                            tuningFlag = rdr.GetInt32(ordinal);
                         }
                     }
                     catch(Exception ex) { }
@@ -497,7 +502,7 @@ namespace GalviVia
                     try{
                         int ordinal = rdr.GetOrdinal("intermediate_profile_" + propVal);
                         if (rdr.Read() && !rdr.IsDBNull(ordinal)){
-                            return rdr.GetInt32(ordinal);
+                            return tuningFlag & rdr.GetInt32(ordinal);
                         }
                     }
                     catch(Exception ex) { }
@@ -754,6 +759,7 @@ namespace GalviVia
                     ir.partial_virtual_bass_mode = rdr.GetInt32(47);
                     ir.partial_virtualizer_enable = rdr.GetInt32(48);
                 }
+                rdr.Close();
 
                 cmd.CommandText = @"SELECT calibration_boost, dialog_enhancer_enable, dialog_enhancer_amount, dialog_enhancer_ducking, surround_boost, volmax_boost, volume_leveler_enable, volume_leveler_amount, intermediate_profile_partial_virtualizer_enable from ENDPOINT_TYPE where Endpoint_type_ID = @eptID and dap_ver = @dapVer";
                 cmd.Parameters.AddWithValue("@eptID", eptId);
@@ -914,7 +920,11 @@ namespace GalviVia
                     dapVer = rdr.GetString(1);
                 }
                 else
+                {
+                    rdr.Close();
                     return null;
+                }
+                rdr.Close();
 
                 cmd.CommandText = @"SELECT geqBandsGain from PROFILEDATA where id = @Profile_id and dap_ver = @dapVer";
                 cmd.Parameters.AddWithValue("@Profile_id", eID);
@@ -1030,18 +1040,20 @@ namespace GalviVia
             using (var cmd = conn.CreateCommand())
             {
                 cmd.CommandText = @"select Profile_id from TUNINGDATALIST";
-                SqlCeDataReader rdr = cmd.ExecuteReader();
-                if (rdr.Read())
+                using (SqlCeDataReader rdr = cmd.ExecuteReader())
                 {
-                    switch (rdr.GetString(0))
+                    if (rdr.Read())
                     {
-                        case "movie": return 0;
-                        case "music": return 1;
-                        case "game": return 2;
-                        case "voice": return 3;
-                        case "user1": return 4;
-                        case "auto": return 5;
-                        case "off": return 6;
+                        switch (rdr.GetString(0))
+                        {
+                            case "movie": return 0;
+                            case "music": return 1;
+                            case "game": return 2;
+                            case "voice": return 3;
+                            case "user1": return 4;
+                            case "auto": return 5;
+                            case "off": return 6;
+                        }
                     }
                 }
             }
@@ -1118,6 +1130,7 @@ namespace GalviVia
                 SqlCeDataReader rdr = cmd.ExecuteReader();
                 if (rdr.Read())
                 {
+                    rdr.Close();
                     return 1;
                 }
                 else
@@ -1548,11 +1561,11 @@ namespace GalviVia
                 //Fentetia control test system row
                 cmd.CommandText = @"INSERT INTO ACCESSRULES (Id ,UserName, Password, IsFentetiaApp, CanTurnFentetiaOff, CanCreateNewTuning, CanChangeEQ, CanChangeTechnology, Reserved1, Reserved2, Reserved3, Reserved4 ) VALUES ( 0, 'Admin', '<password>', 1, 1, 1, 1, 1, 0, 0, 0, '0')";
                 cmd.ExecuteNonQuery();
-                cmd.CommandText = @"INSERT INTO ACCESSRULES (Id ,UserName, Password, IsFentetiaApp, CanTurnFentetiaOff, CanCreateNewTuning, CanChangeEQ, CanChangeTechnology, Reserved1, Reserved2, Reserved3, Reserved4 ) VALUES ( 0, 'FentetiaControlApp', '<password>', 1, 1, 0, 0, 0, 0, 0, 0, '0')";
+                cmd.CommandText = @"INSERT INTO ACCESSRULES (Id ,UserName, Password, IsFentetiaApp, CanTurnFentetiaOff, CanCreateNewTuning, CanChangeEQ, CanChangeTechnology, Reserved1, Reserved2, Reserved3, Reserved4 ) VALUES ( 1, 'FentetiaControlApp', '<password>', 1, 1, 0, 0, 0, 0, 0, 0, '0')";
                 cmd.ExecuteNonQuery();
             }
 
-            // default tuning: every profile and tuning of the default dap_ver, effects off in the profiles
+            // default tuning: every profile, and every tuning in each operating mode, of the default dap_ver, effects off in the profiles
             string[] profileColumns = { "graphic_equalizer_enable", "ieq_enable", "ieq_amount", "mi_dialog_enhancer_steering_enable", "mi_dv_leveler_steering_enable", "mi_ieq_steering_enable", "mi_surround_compressor_steering_enable", "virtualizer_headphone_reverb_gain", "intermediate_profile_audio_optimizer_enable", "intermediate_profile_bass_enhancer_enable", "intermediate_profile_bass_extraction_enable", "intermediate_profile_process_optimizer_enable", "intermediate_profile_regulator_enable", "intermediate_profile_regulator_speaker_dist_enable", "intermediate_profile_surround_decoder_enable", "intermediate_profile_volume_modeler_enable", "intermediate_profile_partial_virtual_bass_enable" };
             string[] endpointTypeColumns = { "calibration_boost", "dialog_enhancer_enable", "dialog_enhancer_amount", "dialog_enhancer_ducking", "surround_boost", "volmax_boost", "volume_leveler_enable", "volume_leveler_amount", "intermediate_profile_partial_virtualizer_enable" };
             string[] tuningColumns = { "bass_enhancer_cutoff_frequency", "bass_enhancer_width", "bass_extraction_cutoff_frequency", "height_filter_mode", "regulator_overdrive", "regulator_timbre_preservation", "regulator_relaxation_amount", "virtual_bass_overall_gain", "virtual_bass_slope_gain", "virtual_bass_mix_freqs_low", "virtual_bass_mix_freqs_high", "virtual_bass_src_freqs_low", "virtual_bass_src_freqs_high", "virtual_bass_subgains_num", "virtual_bass_subgains_harmonic_2", "virtual_bass_subgains_harmonic_3", "virtual_bass_subgains_harmonic_4", "virtualizer_speaker_angle", "virtualizer_speaker_start_freq", "virtualizer_front_speaker_angle", "virtualizer_height_speaker_angle", "virtualizer_surround_speaker_angle", "volume_modeler_calibration" };
@@ -1570,14 +1583,15 @@ namespace GalviVia
                 InsertDefaultRow("ENDPOINT_TYPE", row);
             }
             foreach (string tuning in new string[] { "Speaker", "Headphone", "Headset", "Unknown" })
-            {
-                var row = new Dictionary<string, object> { { "name", tuning }, { "operating_mode", "normal" }, { "dap_ver", "hdac" } };
-                foreach (string column in tuningColumns)
-                    row.Add(column, 0);
-                foreach (string column in tuningFlagColumns)
-                    row.Add(column, 1);
-                InsertDefaultRow("TUNINGDATA", row);
-            }
+                foreach (string mode in GetModeList())
+                {
+                    var row = new Dictionary<string, object> { { "name", tuning }, { "operating_mode", mode }, { "dap_ver", "hdac" } };
+                    foreach (string column in tuningColumns)
+                        row.Add(column, 0);
+                    foreach (string column in tuningFlagColumns)
+                        row.Add(column, 1);
+                    InsertDefaultRow("TUNINGDATA", row);
+                }
 
             conn.Dispose();
         }

@@ -14,6 +14,13 @@ namespace GalviVia.Tests
         {
             GalviVia client = ServiceFixture.Client();
             Assert.False(client.Initialize("Nobody"));
+
+            // the control app's rights are its own row's, not the admin's
+            var db = new SqlceControl();
+            db.Initialize();
+            Assert.True(db.GetAccessRuleAllowed(db.GetAcessLevel("Admin"), "CanChangeEQ"));
+            Assert.False(db.GetAccessRuleAllowed(db.GetAcessLevel("FentetiaControlApp"), "CanChangeEQ"));
+            db.Dispose();
         }
 
         [Fact]

@@ -55,6 +55,8 @@ namespace MelnoVo
                 // free managed resources
                 if (exitEvent != null)
                 {
+                    // stops the notify thread when Uninitialize was not called
+                    exitEvent.Set();
                     exitEvent.Dispose();
                     exitEvent = null;
                 }
@@ -398,8 +400,9 @@ namespace MelnoVo
                         // notification
                         case 1:
                             // The event is auto-reset, so several signals that arrive before the
-                            // next wait collapse into a single Update.
-                            apo.Update();
+                            // next wait collapse into a single Update. Before the first Initialize has
+                            // made apo there is nothing to update: its own Update reads the change.
+                            apo?.Update();
                             break;
 
                         default:
@@ -459,7 +462,7 @@ namespace MelnoVo
                     parameters = localParameters;
 
                     // read the updated DAP parameters
-                    db.GetTuningData(0, ref parameters);
+                    db.GetTuningData(apoId, ref parameters);
                 }
 
                 // update the latest params

@@ -1044,16 +1044,7 @@ namespace GalviVia
                 {
                     if (rdr.Read())
                     {
-                        switch (rdr.GetString(0))
-                        {
-                            case "movie": return 0;
-                            case "music": return 1;
-                            case "game": return 2;
-                            case "voice": return 3;
-                            case "user1": return 4;
-                            case "auto": return 5;
-                            case "off": return 6;
-                        }
+                        return getProfileid(rdr.GetString(0));
                     }
                 }
             }

@@ -40,7 +40,7 @@ namespace GalviVia
 			DAX2APIImplement.GetInstance();
 
 			//Register COM server with SCM that the service is ready to take requests
-			Guid APIInterface = new Guid("6A28A945-790C-4B68-B0F4-34EEB1626EE3");
+			Guid APIInterface = new Guid(Constant.ClassId);
 			int res = NativeMethods.CoRegisterClassObject(ref APIInterface, new DAX2APIClassFactory(), CLSCTX.LOCAL_SERVER, REGCLS.MULTIPLEUSE, out _cookie);
 
 			if (res != 0)

@@ -886,7 +886,7 @@ namespace GalviVia
 		private void AssertDemoLockOff(ClientInfo client)
 		{
 			if (_isDemoLockOn && client.loginName != STR_FENTETIA_USER_DEMO)
-				throw new COMException("The interface not valid when the Fentetia demo is running.", -2003199591);
+				throw new COMException("The interface not valid when the Fentetia demo is running.", Constant.FentetiaDemoLockedExceptionCode);
 		}
 
 		private int RegisterActiveEndpoint(IMMDevice device)

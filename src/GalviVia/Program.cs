@@ -16,7 +16,7 @@ namespace GalviVia
 	}
 
 	[ComVisible(true)]
-	[Guid("6A28A945-790C-4B68-B0F4-34EEB1626EE3") ]
+	[Guid(Constant.ClassId)]
 	[ClassInterface(ClassInterfaceType.None)]
 	public class GalviVia : IGalviViaManager, IGalviViaAdvanced, IGalviViaEndpointIntelligence
 	{

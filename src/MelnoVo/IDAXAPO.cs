@@ -8,7 +8,7 @@ namespace MelnoVo
     /// </summary>
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     [ComVisible(true)]
-    [Guid("68D264E9-DAAE-4078-875E-A4332027867C")]
+    [Guid(DAXAPO.InterfaceId)]
     public interface IDAXAPO
     {
         /// <summary>

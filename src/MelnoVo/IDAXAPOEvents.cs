@@ -6,7 +6,7 @@ namespace MelnoVo
     /// Event sink implemented by the client and handed to IDAXAPO.RegisterCallback; its GUID and
     /// IUnknown slot order are fixed, so members must not be reordered.
     /// </summary>
-    [Guid("7BD4E422-266B-4949-B93A-A798F11EB42E")]
+    [Guid(DAXAPO.EventsId)]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     [ComVisible(true)]
     public interface IDAXAPOEvents

@@ -1211,9 +1211,9 @@ namespace GalviVia
 
             public HiFiControl(HiFiDAX2APILib.IHiFiDAX2API api)
             {
-                // These are defaults, stereo with form factor 1, until RegisterActiveEndpoint
-                // fills in the real values.
-                FormFactor = 1;
+                // These are defaults, stereo speakers, until RegisterActiveEndpoint fills in the
+                // real values.
+                FormFactor = (uint)EndpointFormFactor.Speakers;
                 ChannelNumber = 2;
                 this.api = api;
                 // The callback is registered before the first read, so later parameter changes are

@@ -847,32 +847,32 @@ namespace GalviVia
         {
             string endPoint;
             string tuningName;
-            if (formFactor == 1) //Speaker                                      
+            if (formFactor == (int)EndpointFormFactor.Speakers)
             {
                 endPoint = "speaker";
                 tuningName = "Speaker";
             }
-            else if (formFactor == 3) //Headphones
+            else if (formFactor == (int)EndpointFormFactor.Headphones)
             {
                 endPoint = "headphone_port";
                 tuningName = "Headphone";
             }
-            else if (formFactor == 5) //Headset
+            else if (formFactor == (int)EndpointFormFactor.Headset)
             {
                 endPoint = "headset_port";
                 tuningName = "Headset";
             }
-            else if (formFactor == 11) //HDMI      
+            else if (formFactor == (int)EndpointFormFactor.hdmi)
             {
                 endPoint = "hdmi";
                 tuningName = "Unknown";
             }
-            else if (formFactor == 12) //USB
+            else if (formFactor == (int)EndpointFormFactor.usb)
             {
                 endPoint = "usb";
                 tuningName = "Unknown";
             }
-            else if (formFactor == 13) //Bluetooth
+            else if (formFactor == (int)EndpointFormFactor.bluetooth)
             {
                 endPoint = "bluetooth";
                 tuningName = "Unknown";

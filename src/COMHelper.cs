@@ -7,9 +7,9 @@ internal class COMHelper
 	public static void RegasmRegisterLocalService(Type t, Guid appId, string serviceName)
 	{
 		// Open the CLSID key, which provides CLSID-specific info.
-		GuardNullType((t), "t");
-		GuardAppID((appId));
-		GuardServiceName((serviceName));
+		GuardNullType(t, "t");
+		GuardAppID(appId);
+		GuardServiceName(serviceName);
 		using (RegistryKey clsidKey = Registry.ClassesRoot.OpenSubKey("CLSID\\" + t.GUID.ToString("B"), true))
 		{
 			// Remove the in-process server key that regasm creates.
@@ -41,8 +41,8 @@ internal class COMHelper
 	public static void RegasmUnregisterLocalService(Type t, Guid appId)
 	{
 		// Just delete the stuff we created in RegasmRegisterLocalService.
-		GuardNullType((t), "t");
-		GuardAppID((appId));
+		GuardNullType(t, "t");
+		GuardAppID(appId);
 		Registry.ClassesRoot.DeleteSubKeyTree("CLSID\\" + t.GUID.ToString("B"));
 		Registry.ClassesRoot.DeleteSubKeyTree("AppID\\" + appId.ToString("B"));
 	}

@@ -262,13 +262,11 @@ namespace GalviVia
 		}
 		public int GetDialogEnhancerEnable(uint id)
 		{
-            int value = 0;
 			ClientInfo client = null;
 			lock (clientList)
 				client = clientList[id];
 			lock (db)
-				value = db.GetCurrentTuningInt(client.endpoint, "dialog_enhancer_enable").Value;
-            return value;
+				return db.GetCurrentTuningInt(client.endpoint, "dialog_enhancer_enable").Value;
 		}
 		public void SetDialogEnhancerEnable(uint id, int value)
 		{
@@ -288,13 +286,11 @@ namespace GalviVia
 		}
 		public int GetVolumeLevelerEnable(uint id)
 		{
-            int value = 0;
 			ClientInfo client = null;
 			lock (clientList)
 				client = clientList[id];
 			lock (db)
-				value = db.GetCurrentTuningInt(client.endpoint, "volume_leveler_enable").Value;
-            return value;
+				return db.GetCurrentTuningInt(client.endpoint, "volume_leveler_enable").Value;
 		}
 		public void SetVolumeLevelerEnable(uint id, int value)
 		{
@@ -317,10 +313,8 @@ namespace GalviVia
 			ClientInfo client = null;
 			lock (clientList)
 				client = clientList[id];
-			int value = 0;
 			lock (db)
-				value = db.GetCurrentTuningInt(client.endpoint, "bass_enhancer_enable").Value;
-			return value;
+				return db.GetCurrentTuningInt(client.endpoint, "bass_enhancer_enable").Value;
 		}
 		public void SetBassEnhancerEnable(uint id, int value)
 		{
@@ -531,8 +525,7 @@ namespace GalviVia
 
         public int GetAPIProcessID(uint id)
 		{
-			var thisProc = System.Diagnostics.Process.GetCurrentProcess();
-			return thisProc.Id;
+			return Process.GetCurrentProcess().Id;
 		}
 
 		public void SetClientActive(uint id, int clientPID)
@@ -615,7 +608,7 @@ namespace GalviVia
 				friendlyName = ae.friendlyName;
 				formFactor = ae.formFactor;
 				// Offloaded means a HiFi module matched this device in RegisterActiveEndpoint.
-				offloaded = ae.dspControl != null ? true : false;
+				offloaded = ae.dspControl != null;
 				defaultDevice = ae.defaultConsole || ae.defaultMultimedia || ae.defaultCommunications;
 			}
 		}
@@ -631,8 +624,7 @@ namespace GalviVia
 			client.endpoint = GetEndpointIdFromIndex(index);
 			lock (db)
 			{
-				string deviceId = null;
-				deviceId = GetEndpointDeviceIdFromIndex(index);
+				string deviceId = GetEndpointDeviceIdFromIndex(index);
 				// The change is recorded only when the index resolves to a device.
 				if (deviceId != null)
 					db.setNewChange(deviceId, -1, -1);
@@ -972,9 +964,7 @@ namespace GalviVia
 
         private int getPinFromJack(string EndpointJackType)
         {
-            int pin = 0;
-
-            return pin;
+            return 0;
         }
 
 		private void CheckDefaultDevice(Role role)
@@ -1019,7 +1009,7 @@ namespace GalviVia
 		{
 			try
 			{
-				HiFiDAX2APILib.IHiFiDAX2API api = (HiFiDAX2APILib.IHiFiDAX2API)new HiFiDAX2APILib.HiFiDAX2API();
+				HiFiDAX2APILib.IHiFiDAX2API api = new HiFiDAX2APILib.HiFiDAX2API();
 				int count = api.GetModuleCount();
 				for (int moduleId = 0; moduleId < count; moduleId++)
 				{

@@ -26,7 +26,7 @@ namespace GalviVia
 			if (!File.Exists(dbPath))
 			{
 				// Create the DB
-				DirectoryInfo dirInfo = Directory.CreateDirectory(Path.GetDirectoryName(dbPath));
+				Directory.CreateDirectory(Path.GetDirectoryName(dbPath));
 				CreateDB();
 
 				if (Environment.OSVersion.Platform == PlatformID.Win32NT)
@@ -1231,12 +1231,9 @@ namespace GalviVia
         public void SetDeviceMode(int? id)
         {
             // Get old values not required
-            using (var cmd1 = conn.CreateCommand())
+            if (id != null)
             {
-                if (id != null)
-                {
-                    setNewChange(null, (int)id, -1);
-                }              
+                setNewChange(null, (int)id, -1);
             }
         }
         public List<string> GetModeList()

@@ -40,8 +40,8 @@ namespace GalviVia
 			DAX2APIImplement.GetInstance();
 
 			//Register COM server with SCM that the service is ready to take requests
-			Guid APIInterface = new Guid(Constant.ClassId);
-			int res = NativeMethods.CoRegisterClassObject(ref APIInterface, new DAX2APIClassFactory(), CLSCTX.LOCAL_SERVER, REGCLS.MULTIPLEUSE, out _cookie);
+			Guid clsid = new Guid(Constant.ClassId);
+			int res = NativeMethods.CoRegisterClassObject(ref clsid, new DAX2APIClassFactory(), CLSCTX.LOCAL_SERVER, REGCLS.MULTIPLEUSE, out _cookie);
 
 			if (res != 0)
 			{

@@ -16,7 +16,7 @@ namespace GalviVia
 	class DAX2APIImplement : IDisposable, INotificationClient
 	{
 
-		private IDeviceEnumeration IDevE = new DeviceEnumeration() as IDeviceEnumeration;
+		private IDeviceEnumeration deviceEnumeration = new DeviceEnumeration() as IDeviceEnumeration;
 
 		public const string STR_FENTETIA_USER_DEMO = "FentetiaSalesDemo";
         private const int cVisualizerNotifyInterval = 1000 / 20/*Hz*/; // unit in ms
@@ -566,7 +566,7 @@ namespace GalviVia
 			IMMDeviceCollection devices;
 			// Only render endpoints that are active right now are listed. Capture devices and
 			// disabled devices are never tracked.
-			Marshal.ThrowExceptionForHR(IDevE.EnumAudioEndpoints(DataFlow.eRender, DeviceState.DEVICE_STATE_ACTIVE, out devices));
+			Marshal.ThrowExceptionForHR(deviceEnumeration.EnumAudioEndpoints(DataFlow.eRender, DeviceState.DEVICE_STATE_ACTIVE, out devices));
 
 			int count = 0;
 			Marshal.ThrowExceptionForHR(devices.GetCount(out count));
@@ -739,7 +739,7 @@ namespace GalviVia
 			string deviceId = null;
 
 			IMMDevice device;
-			Marshal.ThrowExceptionForHR(IDevE.GetDevice(pDeviceId, out device));
+			Marshal.ThrowExceptionForHR(deviceEnumeration.GetDevice(pDeviceId, out device));
 			device.OpenPropertyStore(0, out IPropertyStore pProps);
 
 			PropVariant pv;
@@ -799,7 +799,7 @@ namespace GalviVia
 				if (pDeviceId != null)
 				{
 					IMMDevice device;
-					Marshal.ThrowExceptionForHR(IDevE.GetDevice(pDeviceId, out device));
+					Marshal.ThrowExceptionForHR(deviceEnumeration.GetDevice(pDeviceId, out device));
 					// This also adds the device if it was not yet listed. An endpoint that is
 					// already present is not added twice.
 					endpointId = RegisterActiveEndpoint(device);
@@ -823,11 +823,11 @@ namespace GalviVia
 
 		public void initDeviceDetect()
 		{
-			IDevE.RegisterEndpointNotificationCallback(this);
+			deviceEnumeration.RegisterEndpointNotificationCallback(this);
 		}
 		public void deinitDeviceDetect()
 		{
-			IDevE.UnregisterEndpointNotificationCallback(this);
+			deviceEnumeration.UnregisterEndpointNotificationCallback(this);
 		}
 
 		private void StartModeDetection()
@@ -972,7 +972,7 @@ namespace GalviVia
 			string deviceId = null;
 
 			IMMDevice device = null;
-			int hr = IDevE.GetDefaultAudioEndpoint(DataFlow.eRender, role, out device);
+			int hr = deviceEnumeration.GetDefaultAudioEndpoint(DataFlow.eRender, role, out device);
 			// A nonzero HRESULT, for example when there is no output device, leaves deviceId null
 			// and clears the role flag on all entries.
 			if (hr == 0)

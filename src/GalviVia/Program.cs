@@ -84,11 +84,11 @@ namespace GalviVia
 
 		public bool Initialize(string authCode)
 		{
-			uint ifc = apiObj.Login(authCode);
-			if (ifc != 0)
+			uint clientId = apiObj.Login(authCode);
+			if (clientId != 0)
 			{
 				apiObj.Logout(id);
-				id = ifc;
+				id = clientId;
 			}
 			else
 				return false;
@@ -267,8 +267,8 @@ namespace GalviVia
 
 		public void GetEndpointData(int index, out string friendlyName, out uint formFactor, out bool offloaded, out bool defaultDevice)
 		{
-			int selectedIndex;
-			apiObj.GetEndpointInfo(id, index, out selectedIndex, out friendlyName, out formFactor, out offloaded, out defaultDevice);
+			int endpointId;
+			apiObj.GetEndpointInfo(id, index, out endpointId, out friendlyName, out formFactor, out offloaded, out defaultDevice);
 		}
 
 		public int SelectedEndpoint 
@@ -293,8 +293,8 @@ namespace GalviVia
 
 		public void GetPeripheralData(int index, out string brand, out string model, out byte[] deviceBitmap)
 		{
-			int selectedIndex = -1;
-			apiObj.GetPeripheralData(id, index, out selectedIndex, out brand, out model, out deviceBitmap);
+			int peripheralId;
+			apiObj.GetPeripheralData(id, index, out peripheralId, out brand, out model, out deviceBitmap);
 		}
 
 		public void SelectPeripheral(int endpointIndex, int periferalIndex) 

@@ -1570,8 +1570,9 @@ namespace GalviVia
                     row.Add(column, 0);
                 InsertDefaultRow("ENDPOINT_TYPE", row);
             }
+            List<string> modes = GetModeList();
             foreach (string tuning in new string[] { "Speaker", "Headphone", "Headset", "Unknown" })
-                foreach (string mode in GetModeList())
+                foreach (string mode in modes)
                 {
                     var row = new Dictionary<string, object> { { "name", tuning }, { "operating_mode", mode }, { "dap_ver", "hdac" } };
                     foreach (string column in tuningColumns)
